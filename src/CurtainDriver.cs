@@ -1,10 +1,8 @@
 using Crestron.RAD.Common.Attributes.Programming;
 using Crestron.RAD.Common.BasicDriver;
 using Crestron.RAD.Common.Enums;
-using Crestron.RAD.Common.Exceptions;
 using Crestron.RAD.Common.Interfaces;
 using Crestron.RAD.Common.Interfaces.ExtensionDevice;
-using Crestron.RAD.Common.Logging;
 using Crestron.RAD.Common.Transports;
 using Crestron.RAD.DeviceTypes.ExtensionDevice;
 using Crestron.SimplSharp;
