@@ -669,13 +669,11 @@ namespace ExtensionDevice_SOLVADOR_Curtain
             using (TcpClient client = new TcpClient(ip.AddressFamily))
             {
                 IAsyncResult pending = client.BeginConnect(ip, 6668, null, null);
-                using (pending.AsyncWaitHandle)
-                {
-                    // Connect is bounded at 2 seconds so that an unreachable motor cannot hold the
-                    // busy flag for long.
-                    if (!pending.AsyncWaitHandle.WaitOne(2000)) throw new TimeoutException();
-                    client.EndConnect(pending);
-                }
+                // Connect is bounded at 2 seconds so that an unreachable motor cannot hold the
+                // busy flag for long. The wait handle is left undisposed: a connect that completes
+                // at once can share it with other connects, which then fail as disposed.
+                if (!pending.AsyncWaitHandle.WaitOne(2000)) throw new TimeoutException();
+                client.EndConnect(pending);
                 client.NoDelay = true; client.ReceiveTimeout = 2000; client.SendTimeout = 2000;
                 using (NetworkStream s = client.GetStream())
                 {
