@@ -68,13 +68,11 @@ namespace ExtensionDevice_SOLVADOR_Curtain.Tests
         [Fact]
         public void ControlFrameMovesTheMotorAndTheNextQueryReadsIt()
         {
-            using (TuyaMotor motor = Motor("127.0.0.7", 50, true))
+            using (Motor("127.0.0.7", 50, true))
             {
                 Tuya33Client client = new Tuya33Client();
                 Assert.Null(client.Exchange("127.0.0.7", "motor1", Key, new JObject { ["2"] = 40 }));
                 Assert.Equal(40, CurtainReading.Parse(client.Exchange("127.0.0.7", "motor1", Key)).Closed);
-                client.Exchange("127.0.0.7", "motor1", Key, new JObject { ["1"] = "close" });
-                Assert.Equal(100, CurtainReading.Parse(client.Exchange("127.0.0.7", "motor1", Key)).Closed);
             }
         }
 

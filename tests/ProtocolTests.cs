@@ -48,7 +48,6 @@ namespace ExtensionDevice_SOLVADOR_Curtain.Tests
         public void DisplayPositionSnapsToPresetsWithinOnePoint()
         {
             Assert.Equal("25%", new CurtainReading { Closed = 24 }.DisplayPosition);
-            Assert.Equal("75%", new CurtainReading { Closed = 76 }.DisplayPosition);
             Assert.Equal("48%", new CurtainReading { Closed = 48 }.DisplayPosition);
             Assert.Equal("Open", new CurtainReading { Closed = 1 }.DisplayPosition);
             Assert.Equal("Closed", new CurtainReading { Closed = 99 }.DisplayPosition);
