@@ -27,8 +27,9 @@ namespace ExtensionDevice_SOLVADOR_Curtain.Tests
                 Assert.Equal("Online - local connection", driver.Properties["connection"]);
                 Assert.Equal("icShadesOpenLeftRightToCenter", driver.Properties["tileIcon"]);
                 driver.SetUserAttribute("MotorIp", "127.0.0.3");
-                Assert.Equal("Closed", DriverHost.WaitFor(driver, "position", "Closed"));
-                Assert.Equal("icShadesClosed", driver.Properties["tileIcon"]);
+                // The icon is set after the position in the same poll, so wait on the icon.
+                Assert.Equal("icShadesClosed", DriverHost.WaitFor(driver, "tileIcon", "icShadesClosed"));
+                Assert.Equal("Closed", driver.Properties["position"]);
                 driver.SetUserAttribute("MotorIp", "127.0.0.4");
                 Assert.Equal("Online - limits not set; service track", DriverHost.WaitFor(driver, "connection", "Online - limits not set; service track"));
                 driver.SetUserAttribute("DeviceId", "");
