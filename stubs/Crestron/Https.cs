@@ -1,7 +1,6 @@
 // Stand-in for the host SDK's HTTPS client (Crestron Home is not available here). No network
 // reaches the licence server, so each request goes to LicenceServer, the server's stand-in.
 using System;
-using System.Collections.Generic;
 using System.Threading;
 
 namespace Crestron.SimplSharp.Net.Https
@@ -10,16 +9,16 @@ namespace Crestron.SimplSharp.Net.Https
     public enum ContentSource { ContentString }
     public enum HTTPS_CALLBACK_ERROR { COMPLETED }
 
+    // Every request goes to the licence server's stand-in, which reads only the content, so the
+    // address and headers are not kept.
     public sealed class UrlParser
     {
-        public string Url { get; private set; }
-        public void Parse(string url) { Url = url; }
+        public void Parse(string url) { }
     }
 
     public sealed class HttpsHeaders
     {
-        private readonly Dictionary<string, string> values = new Dictionary<string, string>();
-        public void SetHeaderValue(string name, string value) { values[name] = value; }
+        public void SetHeaderValue(string name, string value) { }
     }
 
     public sealed class HttpsClientRequest
