@@ -153,7 +153,7 @@ namespace ExtensionDevice_SOLVADOR_Curtain
         private void Queue()
         {
             CheckLicense();
-            string a, b, c, cmd;
+            string address, deviceId, localKey, cmd;
             int epoch; long feedbackId;
             lock (gate)
             {
@@ -175,7 +175,7 @@ namespace ExtensionDevice_SOLVADOR_Curtain
                 // The settings and generation are copied under the lock so that Work uses one
                 // consistent set. A later settings change bumps generation and makes the result of
                 // this run ignored.
-                busy = true; a = ip; b = id; c = key; epoch = generation; cmd = pendingCommand; feedbackId = pendingFeedback; pendingCommand = null;
+                busy = true; address = ip; deviceId = id; localKey = key; epoch = generation; cmd = pendingCommand; feedbackId = pendingFeedback; pendingCommand = null;
                 // Stop is always allowed through. Every other command is checked again against
                 // movement permission, because permission may have changed since it was queued.
                 if (cmd != null && cmd != "stop" && (!canMove.Value || !LicenceAllowsMovement()))
@@ -187,10 +187,10 @@ namespace ExtensionDevice_SOLVADOR_Curtain
                     return;
                 }
             }
-            ThreadPool.QueueUserWorkItem(_ => Work(a, b, c, cmd, epoch, feedbackId));
+            ThreadPool.QueueUserWorkItem(_ => Work(address, deviceId, localKey, cmd, epoch, feedbackId));
         }
 
-        private void Work(string a, string b, string c, string cmd, int epoch, long feedbackId)
+        private void Work(string address, string deviceId, string localKey, string cmd, int epoch, long feedbackId)
         {
             CurtainReading reading = null;
             bool accepted = false;
@@ -210,11 +210,11 @@ namespace ExtensionDevice_SOLVADOR_Curtain
                     // Open, close and stop go to data point 1. A percentage goes to data point 2
                     // as an integer. DoCommand has already limited the percentage to 0–100.
                     JObject dps = cmd == "open" || cmd == "close" || cmd == "stop" ? new JObject { ["1"] = cmd } : new JObject { ["2"] = int.Parse(cmd) };
-                    tuyaClient.Exchange(a, b, c, dps);
+                    tuyaClient.Exchange(address, deviceId, localKey, dps);
                     accepted = true;
                 }
                 else
-                    reading = CurtainReading.Parse(tuyaClient.Exchange(a, b, c));
+                    reading = CurtainReading.Parse(tuyaClient.Exchange(address, deviceId, localKey));
             }
             catch (Exception ex)
             {
