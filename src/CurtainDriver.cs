@@ -71,8 +71,8 @@ namespace ExtensionDevice_SOLVADOR_Curtain
             result.Value = "No command sent";
         }
 
-        private PropertyValue<string> Text(string n)
-        { return CreateProperty<string>(new PropertyDefinition(n, n, DevicePropertyType.String)); }
+        private PropertyValue<string> Text(string name)
+        { return CreateProperty<string>(new PropertyDefinition(name, name, DevicePropertyType.String)); }
 
         private void Clear(string text)
         {
