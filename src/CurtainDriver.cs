@@ -286,7 +286,7 @@ namespace ExtensionDevice_SOLVADOR_Curtain
                 if (command == "toggle")
                     command = feedback.NextTileCommand(
                         clock.ElapsedMilliseconds,
-                        lastReading == null ? (int?)null : lastReading.Closed);
+                        lastReading == null ? null : lastReading.Closed);
                 if (!running || disposed || (command != "stop" && (!canMove.Value || !health.Online(clock.ElapsedMilliseconds) || !LicenceAllowsMovement())))
                     return new OperationResult(OperationResultCode.Error);
                 // Once a stop is queued, it cannot be replaced by a movement command before it is
